@@ -46,7 +46,7 @@ namespace Revival
 			Directory.CreateDirectory(cache);Report("Downloading update...",0);
 			using(var web=new WebClient())for(int i=0;i<chunks.Count;i++){string p=Path.Combine(cache,chunks[i].hash);
 				if(!resume||!File.Exists(p)||!Matches(File.OpenRead(p),chunks[i].hash,chunks[i].size)){var data=web.DownloadData(server+"chunks/"+chunks[i].hash);if(!Matches(new MemoryStream(data),chunks[i].hash,chunks[i].size))throw new IOException("A download was damaged. Retry the update check.");File.WriteAllBytes(p,data);}
-				Report("Downloading update... "+(i+1)*100/chunks.Count+"%",(i+1)*100/chunks.Count);}
+				int percent=(i+1)*100/chunks.Count;Report("Downloading update... "+percent+"%",percent);}
 			Report("Installing update...",100);
 			var journal=new Journal{changes=write.Select(f=>new Change{path=f.path}).Concat(remove.Select(f=>new Change{path=f.path,remove=true})).ToList()};
 			journal.changes.ForEach(c=>c.existed=File.Exists(Game(c.path)));File.WriteAllText(pending,Json().Serialize(journal));

@@ -19,7 +19,7 @@ public static class Server {
   folder=Path.GetFullPath(folder);var chunks=new Dictionary<string,byte[]>();
   var release=new Release{schema=1,sequence=sequence=Math.Max(sequence+1,(int)DateTimeOffset.UtcNow.ToUnixTimeSeconds()),minLauncher=minLauncher,version=version,files=new List<Entry>()};
   foreach(var p in Directory.GetFiles(folder,"*",SearchOption.AllDirectories)){var bytes=File.ReadAllBytes(p);var e=new Entry{path=p.Substring(folder.Length+1).Replace('\\','/'),hash=Hash(bytes),size=bytes.Length,chunks=new List<Chunk>()};e.seed=seeds.Contains(e.path);release.files.Add(e);
-   for(int i=0;i<bytes.Length;i+=1<<20){var raw=new ArraySegment<byte>(bytes,i,Math.Min(1<<20,bytes.Length-i)).ToArray();var m=new MemoryStream();using(var g=new GZipStream(m,CompressionMode.Compress))g.Write(raw,0,raw.Length);var zip=m.ToArray();chunks[Hash(zip)]=zip;e.chunks.Add(new Chunk{hash=Hash(zip),size=zip.Length,rawHash=Hash(raw),rawSize=raw.Length});}}
+   for(int i=0;i<bytes.Length;i+=1<<20){var raw=new ArraySegment<byte>(bytes,i,Math.Min(1<<20,bytes.Length-i)).ToArray();var m=new MemoryStream();using(var g=new GZipStream(m,CompressionMode.Compress))g.Write(raw,0,raw.Length);var zip=m.ToArray();var c=new Chunk{hash=Hash(zip),size=zip.Length,rawHash=Hash(raw),rawSize=raw.Length};chunks[c.hash]=zip;e.chunks.Add(c);}}
   var payload=Updater.Json().Serialize(release);string key;byte[] signature;
   using(var r=new StreamReader(typeof(Server).Assembly.GetManifestResourceStream("private-key.xml")))key=r.ReadToEnd();
   using(var rsa=RSA.Create()){rsa.FromXmlString(key);signature=rsa.SignData(Encoding.UTF8.GetBytes(payload),HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1);}
