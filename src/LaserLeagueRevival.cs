@@ -1,9 +1,6 @@
 using System.Security.Cryptography;
-using System.Management;
 using System.IO.Compression;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System;
 using System.IO;

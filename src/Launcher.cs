@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Revival {
