@@ -12,10 +12,10 @@ namespace Revival {
   Timer startup=new Timer(); int startupSeconds=5;
   readonly string config=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"LaserLeagueRevival","launcher.json");
   readonly string publicKey;
-  readonly Func<string,string,Updater> engineFactory;
+  readonly Func<string,string,Updater> updaterFactory;
 
   public MainForm(bool preview,Func<string,string,Updater> factory=null,string configOverride=null){
-   engineFactory=factory;
+   updaterFactory=factory;
    if(configOverride!=null)config=configOverride;
    using(var s=typeof(MainForm).Assembly.GetManifestResourceStream("public-key.xml"))using(var r=new StreamReader(s))publicKey=r.ReadToEnd();
    Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
@@ -57,8 +57,8 @@ namespace Revival {
   void ShowCountdown(){status.Text="Checking for updates in "+startupSeconds+" seconds. Click Browse or the folder field to change location.";update.Text="Check updates && continue now";}
   void PauseStartup(){if(!startup.Enabled)return;startup.Stop();status.Text="Choose your game folder, then check for updates to continue.";update.Text="Check updates && continue";}
   void ShowError(Exception e){status.ForeColor=Color.FromArgb(255,135,145);status.Text=e.Message;}
-  Updater Engine(){
-   Updater u=engineFactory==null?new Updater(folder.Text,publicKey):engineFactory(folder.Text,publicKey);
+  Updater NewUpdater(){
+   Updater u=updaterFactory==null?new Updater(folder.Text,publicKey):updaterFactory(folder.Text,publicKey);
    // Report may be called from a worker thread, so updates are marshalled to the UI thread and
    // progress is clamped to 0..100, for example 130 shows as 100 and -5 as 0.
    u.Report=(message,p)=>BeginInvoke((Action)(()=>{status.ForeColor=ForeColor;status.Text=message;progress.Value=Math.Max(0,Math.Min(100,p));}));return u;
@@ -81,7 +81,7 @@ namespace Revival {
      bool existingClient=File.Exists(Path.Combine(absolute,"GameProject","Binaries","Win64","GameProject-Win64-Shipping.exe"))||Directory.Exists(Path.Combine(absolute,".revival"));
      if(!existingClient)throw new IOException("Choose an empty folder or the root of an existing Laser League client.");
     }
-    status.ForeColor=ForeColor;status.Text="Checking for updates...";var updater=Engine();
+    status.ForeColor=ForeColor;status.Text="Checking for updates...";var updater=NewUpdater();
     // Download and install run off the UI thread; progress reaches the form only through
     // BeginInvoke in Report.
     await Task.Run(()=>{latest=updater.Latest();updater.Install(latest,true);});

@@ -17,10 +17,10 @@ public class LauncherTests {
  static string StandIn([CallerFilePath]string here="")=>Path.Combine(Path.GetDirectoryName(here),"..","stubs","client");
  static string Own(){var c=Temp();Directory.CreateDirectory(In(c,"GameProject/Saved"));File.WriteAllText(In(c,"a.txt"),"one");File.WriteAllText(In(c,"b.txt"),"two");File.WriteAllText(In(c,Seed),"volume=80");return c;}
  static HttpListener Serve(string client,string version,int minLauncher=15)=>Server.Start(client,++port,version,minLauncher,Seed);
- static Updater Engine(string game,string publicKey=null)=>new Updater(game,publicKey??new StreamReader(typeof(MainForm).Assembly.GetManifestResourceStream("public-key.xml")).ReadToEnd()){server="http://127.0.0.1:"+port+"/"};
- static void Install(string game){var u=Engine(game);u.Install(u.Latest(),true);}
+ static Updater NewUpdater(string game,string publicKey=null)=>new Updater(game,publicKey??new StreamReader(typeof(MainForm).Assembly.GetManifestResourceStream("public-key.xml")).ReadToEnd()){server="http://127.0.0.1:"+port+"/"};
+ static void Install(string game){var u=NewUpdater(game);u.Install(u.Latest(),true);}
  static T Field<T>(MainForm f,string name)=>(T)typeof(MainForm).GetField(name,BindingFlags.NonPublic|BindingFlags.Instance).GetValue(f);
- static MainForm Form(string config,string folder=null){if(folder!=null)File.WriteAllText(config,Updater.Json().Serialize(new Settings{folder=folder}));return new MainForm(false,Engine,config);}
+ static MainForm Form(string config,string folder=null){if(folder!=null)File.WriteAllText(config,Updater.Json().Serialize(new Settings{folder=folder}));return new MainForm(false,NewUpdater,config);}
  static bool Run(MainForm f,Action shown=null){bool closedItself=true;f.Shown+=(s,e)=>shown?.Invoke();var t=new Timer{Interval=30000,Enabled=true};t.Tick+=(s,e)=>{closedItself=false;f.Close();};Application.Run(f);t.Dispose();return closedItself;}
 
  [Fact] public void FirstInstallFromTheWindowInstallsSavesStartsTheSelectorAndCloses(){
@@ -55,25 +55,25 @@ public class LauncherTests {
 
  [Fact] public void TamperedOlderAndTooNewReleasesAreRefused(){
   string client=Own(),game=Temp();byte[] older;
-  using(Serve(client,"1"))older=Engine(game).Latest();
-  using(Serve(client,"2")){var u=Engine(game);var latest=u.Latest();var e=Updater.Json().Deserialize<Envelope>(Encoding.UTF8.GetString(latest));e.payload=e.payload.Replace("\"2\"","\"3\"");
+  using(Serve(client,"1"))older=NewUpdater(game).Latest();
+  using(Serve(client,"2")){var u=NewUpdater(game);var latest=u.Latest();var e=Updater.Json().Deserialize<Envelope>(Encoding.UTF8.GetString(latest));e.payload=e.payload.Replace("\"2\"","\"3\"");
    Assert.Contains("not signed",Assert.Throws<IOException>(()=>u.Install(Encoding.UTF8.GetBytes(Updater.Json().Serialize(e)),true)).Message);Assert.False(File.Exists(In(game,"a.txt")));
    u.Install(latest,true);Assert.Contains("older",Assert.Throws<IOException>(()=>u.Install(older,true)).Message);}
-  using(Serve(client,"3",16))Assert.Contains("newer launcher",Assert.Throws<IOException>(()=>Engine(game).Latest()).Message);
+  using(Serve(client,"3",16))Assert.Contains("newer launcher",Assert.Throws<IOException>(()=>NewUpdater(game).Latest()).Message);
  }
 
  [Fact] public void UpdateReplacesChangedRemovesDroppedKeepsEditedSeedAndVerifyNamesAMissingFile(){
   string client=Own(),game=Temp();
   using(Serve(client,"1"))Install(game);
   File.WriteAllText(In(game,Seed),"player");File.WriteAllText(In(client,"a.txt"),"changed");File.Delete(In(client,"b.txt"));
-  using(Serve(client,"2")){var u=Engine(game);var latest=u.Latest();u.Install(latest,true);u.Verify(latest);
+  using(Serve(client,"2")){var u=NewUpdater(game);var latest=u.Latest();u.Install(latest,true);u.Verify(latest);
    Assert.Equal("changed",File.ReadAllText(In(game,"a.txt")));Assert.False(File.Exists(In(game,"b.txt")));Assert.Equal("player",File.ReadAllText(In(game,Seed)));
    File.Delete(In(game,"a.txt"));Assert.StartsWith("a.txt",Assert.Throws<IOException>(()=>u.Verify(latest)).Message);}
  }
 
  [Fact] public void ResumeFetchesADamagedCachedChunkAgain(){
   string client=Own(),game=Temp(),cache=In(game,".revival/chunks");
-  using(Serve(client,"1")){var u=Engine(game);var latest=u.Latest();Directory.CreateDirectory(cache);
+  using(Serve(client,"1")){var u=NewUpdater(game);var latest=u.Latest();Directory.CreateDirectory(cache);
    foreach(var f in Updater.Json().Deserialize<Release>(Updater.Json().Deserialize<Envelope>(Encoding.UTF8.GetString(latest)).payload).files)foreach(var c in f.chunks)File.WriteAllText(In(cache,c.hash),"cut off");
    u.Install(latest,true);}
   Assert.Equal("one",File.ReadAllText(In(game,"a.txt")));
