@@ -27,7 +27,7 @@ namespace Revival
 	public class Journal { public List<Change> changes; }
 	public class Updater
 	{
-		const int Launcher=15;
+		const int LauncherVersion=15;
 		readonly string folder,publicKey,state;
 		internal string server=ConfigurationManager.AppSettings["updates"];
 		public Action<string,int> Report=(message,percent)=>{};
@@ -61,7 +61,7 @@ namespace Revival
 			using(var rsa=RSA.Create()){rsa.FromXmlString(publicKey);if(!rsa.VerifyData(Encoding.UTF8.GetBytes(envelope.payload),Convert.FromBase64String(envelope.signature),HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1))throw new IOException("This update is not signed by the game's publisher.");}
 			var release=Json().Deserialize<Release>(envelope.payload);
 			if(release.schema!=1)throw new IOException("This update has a format the launcher does not know.");
-			if(release.minLauncher>Launcher)throw new IOException("This update needs a newer launcher. Download the latest launcher, then try again.");
+			if(release.minLauncher>LauncherVersion)throw new IOException("This update needs a newer launcher. Download the latest launcher, then try again.");
 			if(Installed()?.sequence>release.sequence)throw new IOException("This update is older than the installed client.");
 			return release;
 		}
