@@ -85,7 +85,7 @@ namespace Revival {
     // Download and install run off the UI thread; progress reaches the form only through
     // BeginInvoke in Report.
     await Task.Run(()=>{latest=updater.Latest();updater.Install(latest,true);});
-    var installed=updater.Verify(latest);version.Text="Client: "+installed.version+"  |  Windows launcher 1.5";Save();
+    version.Text="Client: "+updater.Verify(latest).version+"  |  Windows launcher 1.5";Save();
     await OpenSession();
     launched=true;
    }
